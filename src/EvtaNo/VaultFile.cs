@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Vault8WebServices;
 using VaultDocumentService = Vault8WebServices.VaultDocumentService;
 
@@ -86,5 +87,29 @@ namespace WelnoVik {
     public string GetCreateUserName () { return (mFile.CreateUserName); }
 
     public string GetCheckoutUserName () { return (mCheckedOutUser); }
+
+    [DllImport ("mpr.dll", CharSet = CharSet.Unicode)]
+    private static extern int WNetGetUniversalNameW (string lpLocalPath, int dwInfoLevel, System.IntPtr lpBuffer, ref int lpBufferSize);
+
+    // A path on a mapped network drive as its \\server\share name; where that fails, or off Windows, the path as it is.
+    public static string ConvertLocalToUNC (string strLocal) {
+      string strReturn;
+      int iSize;
+      System.IntPtr pBuffer;
+
+      strReturn = strLocal;
+      if (!System.OperatingSystem.IsWindows ()) {
+        return (strReturn);
+      }
+
+      iSize = 2048;
+      pBuffer = Marshal.AllocHGlobal (iSize);
+      if (WNetGetUniversalNameW (strLocal, 1, pBuffer, ref iSize) == 0) { // UNIVERSAL_NAME_INFO_LEVEL
+        strReturn = Marshal.PtrToStringUni (Marshal.ReadIntPtr (pBuffer));
+      }
+      Marshal.FreeHGlobal (pBuffer);
+
+      return (strReturn);
+    }
   }
 }

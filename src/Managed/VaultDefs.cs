@@ -10,7 +10,7 @@ namespace WelnoVik
 		}
 
 		public static string VIRTUAL_PATH_DELIM = "/";
-		public static string PATH_DELIM = "\\";
+		public static string PATH_DELIM = System.IO.Path.DirectorySeparatorChar.ToString();
 		public static string UNC_START = "\\\\";
 		public static string DEFAULT_VAULT_ROOT = "$";
 		public static string WELNOVIK_INI_FILE = "WelnoVik.ini";

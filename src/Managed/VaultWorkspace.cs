@@ -124,6 +124,38 @@ namespace WelnoVik
 			return strPath;
 		}
 
+		/// <summary>
+		/// The vault path of a local file (or of its folder), or null outside every workspace.
+		/// </summary>
+		public unsafe string ConvertToVaultPath(string strFilename, bool bRemoveFile)
+		{
+			int iIndex;
+			string strPath = RemoveWorkspace(strFilename, &iIndex);
+
+			if (strPath == null)
+				return null;
+
+			strPath = GetWorkspaceEntry(iIndex).mVaultRoot + strPath.Replace(VaultDefs.PATH_DELIM, VaultDefs.VIRTUAL_PATH_DELIM);
+			if (bRemoveFile)
+				strPath = RemoveFileFromPath(strPath);
+
+			return strPath;
+		}
+
+		/// <summary>
+		/// The local path of a vault path, or null where no vault root matches.
+		/// </summary>
+		public unsafe string ConvertToLocalPath(string strVaultPath)
+		{
+			int iIndex;
+			string strPath = RemoveVaultRoot(strVaultPath, &iIndex);
+
+			if (strPath == null)
+				return null;
+
+			return GetWorkspaceEntry(iIndex).mWorkspace + strPath.Replace(VaultDefs.VIRTUAL_PATH_DELIM, VaultDefs.PATH_DELIM);
+		}
+
 		private WorkspaceEntry GetWorkspaceEntry(int iIndex)
 		{
 			if (iIndex < 0 || iIndex >= mWorkspaces.Count)

@@ -2,6 +2,7 @@ using System;
 using vshadow2;
 using System.Collections;
 using System.IO;
+using System.IO.Hashing;
 
 namespace WelnoVik
 {
@@ -143,6 +144,22 @@ namespace WelnoVik
 
 		#endregion
 
+		#region Cache Methods
+
+		protected void AddToCache(string strFilename, ChecksumCacheEntry csEntry)
+		{
+			mCache[strFilename] = csEntry;
+		}
+
+		/// <summary>
+		/// CRC-32 of the file's bytes, the same checksum the vault keeps.
+		/// </summary>
+		protected int GetChecksum(string strFilename)
+		{
+			return (int)Crc32.HashToUInt32(File.ReadAllBytes(strFilename));
+		}
+
+		#endregion
 
 		protected Int64 GetModifiedDate(string strFilename)
 		{

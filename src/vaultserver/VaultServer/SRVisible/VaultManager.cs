@@ -257,6 +257,44 @@ namespace WelnoVik
             return true;
         }
 
+        public bool DownloadFile(VaultFile VFile, bool bReadOnly)
+        {
+            bool bTryAgain;
+            VaultStatus VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
+            System.IO.FileInfo localFileInfo = new System.IO.FileInfo(VFile.mLocalFilename);
+
+            // download beside the local file, which stays as it is until the download is whole
+            Directory.CreateDirectory(localFileInfo.DirectoryName);
+            string strTempFilename = Path.Combine(localFileInfo.DirectoryName, Path.GetRandomFileName());
+
+            bool bDownloaded = DownloadFileWhole(VFile, strTempFilename, bReadOnly, out bTryAgain);
+
+            if (!bDownloaded && bTryAgain && mSupportIncremental)
+                bDownloaded = DownloadFileByParts(VFile, strTempFilename, bReadOnly, mStreamSizeLarge, out bTryAgain);
+
+            if (!bDownloaded && bTryAgain && mSupportIncremental)
+                bDownloaded = DownloadFileByParts(VFile, strTempFilename, bReadOnly, mStreamSizeSmall, out bTryAgain);
+
+            try
+            {
+                if (bDownloaded)
+                {
+                    SetReadOnlyAttribute(VFile.mLocalFilename, false);
+                    System.IO.File.Move(strTempFilename, VFile.mLocalFilename, true);
+                    SetReadOnlyAttribute(VFile.mLocalFilename, bReadOnly);
+                }
+                else
+                    System.IO.File.Delete(strTempFilename);
+            }
+            catch (Exception ex)
+            {
+                VStatus.SendExceptionMessage(ex, false);
+                return false;
+            }
+
+            return bDownloaded;
+        }
+
         public VaultFile GetVaultFile(string strFilename, bool bUpdateEntireCache)
         {
             VaultFile tempFile;
@@ -1617,6 +1655,27 @@ namespace WelnoVik
             }
 
             mServerMaxFileSize = iServerMaxFileSize;
+        }
+
+        private void AddVaultFile(string strFilename, VaultFile VFile)
+        {
+            mVaultFiles[strFilename] = VFile;
+        }
+
+        private void SetReadOnlyAttribute(string strFilename, bool bReadOnly)
+        {
+            System.IO.FileInfo localFileInfo = new System.IO.FileInfo(strFilename);
+
+            if (localFileInfo.Exists)
+                localFileInfo.IsReadOnly = bReadOnly;
+        }
+
+        private FileClassification GetFileClassification(string strExtension)
+        {
+            if (String.Compare(strExtension, VaultDefs.DWF_EXT, true) == 0)
+                return FileClassification.DesignVisualization;
+
+            return FileClassification.None;
         }
 
         private string[] GetSourcesArray

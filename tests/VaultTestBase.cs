@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using Vault8WebServices;
+using vshadow2;
+using WelnoVik;
+using Xunit;
+
+// the wrapper is one object per process: one test at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WelnoVikTests
+{
+	/// <summary>
+	/// Each test gets its own stand-in server host with a vault "Vault", its own working folder,
+	/// and the texts the client receives, through the wrapper's objects as the host uses them.
+	/// </summary>
+	public abstract unsafe class VaultTestBase : IDisposable
+	{
+		private static IATSClientAccess*	mpClient;
+		private static int					mHostCount;
+
+		protected static List<string>		mTexts = new List<string>();
+		protected GALVEFENProviderWrapper	mWrapper = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper();
+		protected VaultManager				mManager;
+		protected VaultWorkspace			mWorkspace;
+		protected VaultServer				mServer;
+		protected string					mHost;
+		protected string					mFolder;
+
+		[UnmanagedCallersOnly]
+		private static void SendStatusText(char* pText, int iSend)
+		{
+			mTexts.Add(new string(pText));
+		}
+
+		protected VaultTestBase()
+		{
+			if (mpClient == null)
+			{
+				mpClient = (IATSClientAccess*)NativeMemory.AllocZeroed((nuint)sizeof(IATSClientAccess));
+				mpClient->SendStatusText = &SendStatusText;
+			}
+
+			mWrapper.GetVaultStatus().SetIATSClientAccess(mpClient);
+			mTexts.Clear();
+			mHost = "vault" + (++mHostCount) + ".test";
+			mServer = VaultServer.Start(mHost);
+			mServer.AddKnowledgeVault("Vault");
+			mFolder = Directory.CreateTempSubdirectory("welnovik").FullName;
+			mManager = mWrapper.GetVaultManager();
+			mManager.EmptyCache();
+			mWorkspace = mWrapper.GetVaultWorkspace();
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(mFolder, true);
+		}
+
+		protected long SignIn(string strUser)
+		{
+			long iErrorCode = 0;
+
+			mManager.SignIn(strUser, "secret", mHost, "Vault", &iErrorCode);
+			return iErrorCode;
+		}
+	}
+}
