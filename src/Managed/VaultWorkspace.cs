@@ -48,6 +48,13 @@ namespace WelnoVik
 
 		#endregion
 
+		public void SetWorkspace(string strWorkspace, bool bEnforced)
+		{
+			WorkspaceEntry entry = GetWorkspaceEntry(0);
+			entry.mWorkspace = strWorkspace;
+			mEnforced = bEnforced;
+		}
+
 		public void SetRoot(string strRoot)
 		{
 			WorkspaceEntry entry = GetWorkspaceEntry(0);

@@ -87,6 +87,30 @@ namespace WelnoVik
             return true;
         }
 
+        public bool AddFile(string strFilename, string strComment, bool bKeepCheckedOut, bool bHidden, long[] iDepFileIDArray, long[] iAttachFileIDArray)
+        {
+            bool bTryAgain;
+            string[] strDepSources = GetSourcesArray(iDepFileIDArray);
+            string[] strAttachSources = GetSourcesArray(iAttachFileIDArray);
+
+            bool bAdded = AddFileWhole(strFilename, strComment, bKeepCheckedOut, bHidden, iDepFileIDArray, strDepSources, iAttachFileIDArray, strAttachSources, out bTryAgain);
+
+            if (!bAdded && bTryAgain && mSupportIncremental)
+                bAdded = AddFileByParts(strFilename, strComment, bKeepCheckedOut, bHidden, iDepFileIDArray, strDepSources, iAttachFileIDArray, strAttachSources, mStreamSizeLarge, out bTryAgain);
+
+            if (!bAdded && bTryAgain && mSupportIncremental)
+                bAdded = AddFileByParts(strFilename, strComment, bKeepCheckedOut, bHidden, iDepFileIDArray, strDepSources, iAttachFileIDArray, strAttachSources, mStreamSizeSmall, out bTryAgain);
+
+            // the writable local copy of a file kept checked out is the user's checkout
+            if (bAdded && bKeepCheckedOut)
+            {
+                VaultFile VFile = GetVaultFile(strFilename, false);
+                bAdded = VFile != null && Checkout(VFile, strComment, false);
+            }
+
+            return bAdded;
+        }
+
         public bool Checkout(VaultFile VFile, string strComment, bool bReplaceLocalCopy)
         {
             DocumentService documentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
@@ -137,6 +161,23 @@ namespace WelnoVik
                 SetReadOnlyAttribute(VFile.mLocalFilename, false);
 
             return true;
+        }
+
+        public bool Checkin(VaultFile VFile, string strComment, bool bKeepCheckedOut, long[] iDepFileIDArray, long[] iAttachFileIDArray)
+        {
+            bool bTryAgain;
+            string[] strDepSources = GetSourcesArray(iDepFileIDArray);
+            string[] strAttachSources = GetSourcesArray(iAttachFileIDArray);
+
+            bool bCheckedIn = CheckinWhole(VFile, strComment, bKeepCheckedOut, iDepFileIDArray, strDepSources, iAttachFileIDArray, strAttachSources, out bTryAgain);
+
+            if (!bCheckedIn && bTryAgain && mSupportIncremental)
+                bCheckedIn = CheckinByParts(VFile, strComment, bKeepCheckedOut, iDepFileIDArray, strDepSources, iAttachFileIDArray, strAttachSources, mStreamSizeLarge, out bTryAgain);
+
+            if (!bCheckedIn && bTryAgain && mSupportIncremental)
+                bCheckedIn = CheckinByParts(VFile, strComment, bKeepCheckedOut, iDepFileIDArray, strDepSources, iAttachFileIDArray, strAttachSources, mStreamSizeSmall, out bTryAgain);
+
+            return bCheckedIn;
         }
 
         public bool UndoCheckout(VaultFile VFile, bool bReplaceLocalCopy)
