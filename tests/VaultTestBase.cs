@@ -66,5 +66,49 @@ namespace WelnoVikTests
 			mManager.SignIn(strUser, "secret", mHost, "Vault", &iErrorCode);
 			return iErrorCode;
 		}
+
+		/// <summary>
+		/// Signs in as alice with the test's folder as the working folder.
+		/// </summary>
+		protected void SignInToFolder()
+		{
+			Assert.Equal(0, SignIn("alice"));
+			mWorkspace.SetWorkspace(mFolder, false);
+		}
+
+		protected string WriteLocal(string strRelative, string strContent)
+		{
+			string strPath = Path.Combine(mFolder, strRelative);
+
+			Directory.CreateDirectory(Path.GetDirectoryName(strPath));
+			if (System.IO.File.Exists(strPath))
+				System.IO.File.SetAttributes(strPath, FileAttributes.Normal);
+			System.IO.File.WriteAllText(strPath, strContent);
+			return strPath;
+		}
+
+		protected VaultFile Add(string strRelative, string strContent, long[] iDepIds = null)
+		{
+			string strPath = WriteLocal(strRelative, strContent);
+
+			Assert.True(mManager.AddFile(strPath, "", false, false, iDepIds, null));
+			return mManager.GetVaultFile(strPath, false);
+		}
+
+		/// <summary>
+		/// Checks the file out, writes the content and checks it in as the next version.
+		/// </summary>
+		protected void CheckinNewVersion(VaultFile VFile, string strContent)
+		{
+			Assert.True(mManager.Checkout(VFile, "", false));
+			WriteLocal(VFile.mLocalFilename, strContent);
+			Assert.True(mManager.Checkin(VFile, "", false, null, null));
+			Assert.True(mManager.UpdateVaultFile(VFile));
+		}
+
+		protected static bool IsReadOnly(string strPath)
+		{
+			return new FileInfo(strPath).IsReadOnly;
+		}
 	}
 }
