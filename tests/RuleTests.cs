@@ -152,6 +152,7 @@ namespace WelnoVikTests
 			Assert.Equal("$/Parts/bolts/m6.txt", mWorkspace.ConvertToVaultPath(strLocal, false));
 			Assert.Equal(strLocal, mWorkspace.ConvertToLocalPath("$/Parts/bolts/m6.txt"));
 			Assert.Equal(Path.Combine(mFolder, "work", "a.txt"), mWorkspace.ConvertToLocalPath("$/a.txt"));
+			Assert.Equal(Path.Combine(mFolder, "work", "Partsbin", "a.txt"), mWorkspace.ConvertToLocalPath("$/Partsbin/a.txt"));
 			Assert.Null(mWorkspace.ConvertToVaultPath(Path.Combine(mFolder, "a.txt"), false));
 		}
 
@@ -166,6 +167,9 @@ namespace WelnoVikTests
 
 			WriteLocal("a.txt", "two");
 			Assert.Equal((int)Crc32.HashToUInt32(Encoding.UTF8.GetBytes("two")), cache.FindChecksum(VFile.mLocalFilename, false));
+
+			File.Delete(VFile.mLocalFilename);
+			Assert.Equal(-1, cache.FindChecksum(VFile.mLocalFilename, false));
 		}
 
 		[Fact]

@@ -213,7 +213,7 @@ namespace WelnoVik
 			{
 				entry = GetWorkspaceEntry(i);
 				strVaultRoot = entry.mVaultRoot.ToLower();
-				if (strLower.StartsWith(strVaultRoot))
+				if (strLower == strVaultRoot || strLower.StartsWith(strVaultRoot + VaultDefs.VIRTUAL_PATH_DELIM))
 				{
 					*iIndex = i;
 					break;

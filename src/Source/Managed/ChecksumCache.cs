@@ -96,6 +96,10 @@ namespace WelnoVik
 
 				if (iModifiedDate != csEntry.mChecksumModifiedDate)
 				{
+					// The file is gone, so there is no checksum to give
+					if (!File.Exists(strFilename))
+						return null;
+
 					// The file on disk is more recent than the one cached
 					// so verify that we got the right checksum
 					csEntry.mChecksumModifiedDate = iModifiedDate;
