@@ -1174,10 +1174,10 @@ namespace WelnoVik
             bTryAgain = false;
 
             // make sure we have the latest version of the file before checkin
-            if ((VFile.mStatus & 8) == 0)
+            if ((VFile.mStatus & VaultFile.kVFStatusModified) == 0)
             {
                 UpdateVaultFile(VFile);
-                if ((VFile.mStatus & 8) == 0)
+                if ((VFile.mStatus & VaultFile.kVFStatusModified) == 0)
                 {
                     if (bKeepCheckedOut)
                         VStatus.SendStatusMessage(292,
@@ -1260,10 +1260,10 @@ namespace WelnoVik
 
             bTryAgain = false;
             // make sure we have the latest version of the file before checkin
-            if ((VFile.mStatus & 8) == 0)
+            if ((VFile.mStatus & VaultFile.kVFStatusModified) == 0)
             {
                 UpdateVaultFile(VFile);
-                if ((VFile.mStatus & 8) == 0)
+                if ((VFile.mStatus & VaultFile.kVFStatusModified) == 0)
                 {
                     if (bKeepCheckedOut)
                         VStatus.SendStatusMessage(292,
@@ -1540,13 +1540,13 @@ namespace WelnoVik
             DocumentService = null;
             Vault8WebServices.VaultDocumentService.File[] arrFile;
 
-            VFile.mStatus = 0;
+            VFile.mStatus = VaultFile.kVFStatusNone;
             VFile.mFile = LatestFile;
             VFile.mDepFileId = LatestFile.Id;
 
 
             if (VFile.mFile.Hidden)
-                VFile.mStatus |= 32;
+                VFile.mStatus |= VaultFile.kVFStatusHidden;
 
             bool bLocalFileExists = true;
 
@@ -1555,7 +1555,7 @@ namespace WelnoVik
                 bLocalFileExists = false;
                 VFile.mChecksum = 0;
                 VFile.mChecksumModifiedDate = 0;
-                VFile.mStatus |= 16;
+                VFile.mStatus |= VaultFile.kVFStatusMissing;
             }
 
             bool bVaultFileCheckedOut = ResolveCheckedOutStatus(VFile, LatestFile, strFilename);
@@ -1623,14 +1623,14 @@ namespace WelnoVik
                     VFile.mFile = fileVersion;
                     VFile.mDepFileId = fileVersion.Id;
                     if (fileVersion.VerNum != fileVersion.MaxCkInVerNum)
-                        VFile.mStatus |= 4;
+                        VFile.mStatus |= VaultFile.kVFStatusOutOfDate;
                 }
                 else
                 {
                     if (fileLinkVersion != null)
                         VFile.mDepFileId = fileLinkVersion.Id;
 
-                    VFile.mStatus |= 8;
+                    VFile.mStatus |= VaultFile.kVFStatusModified;
                 }
             }
 
@@ -1645,10 +1645,10 @@ namespace WelnoVik
                 bool bMachMatch = String.Compare(LatestFile.CkOutMach, Environment.MachineName, true) == 0 ? true : false;
 
                 if (bUserMatch == true && bMachMatch == true)
-                    VFile.mStatus |= 1;
+                    VFile.mStatus |= VaultFile.kVFStatusCheckedOut;
                 else
                 {
-                    VFile.mStatus |= 2;
+                    VFile.mStatus |= VaultFile.kVFStatusCheckedOutOther;
                     string uncLocal = VaultFile.ConvertLocalToUNC(strFilename);
                     string uncVault = VaultFile.ConvertLocalToUNC(LatestFile.CkOutSpec);
 
@@ -1656,7 +1656,7 @@ namespace WelnoVik
                     bool bUNCVault = uncVault.StartsWith(VaultDefs.UNC_START);
 
                     if (!bUserMatch && bUNCLocal && bUNCVault && string.Compare(uncLocal, uncVault, true) == 0)
-                        VFile.mStatus |= 64;
+                        VFile.mStatus |= VaultFile.kVFStatusShareLock;
                 }
                 VFile.mCheckedOutUser = LatestFile.CreateUserName;
             }
