@@ -3,7 +3,7 @@ using vshadow2;
 namespace WelnoVik
 {
 	/// <summary>
-	/// Summary description for GALVEFENClientProviderWrapper.
+	/// Summary description for GALVEFENProviderWrapper.
 	/// </summary>
 	public class GALVEFENProviderWrapper
 	{
@@ -41,10 +41,10 @@ namespace WelnoVik
 		#region Unmanaged() Method
 
 		/// <summary>
-		/// This method returns the GALVEFENClientProvider.  It is used to communicate
+		/// This method returns the GALVEFENProvider.  It is used to communicate
 		/// with the unmanaged wrapper.
 		/// </summary>
-		/// <returns>GALVEFENClientProvider</returns>
+		/// <returns>GALVEFENProvider</returns>
 		public unsafe GALVEFENProvider* Unmanaged()
 		{
 			return mUnmanaged;

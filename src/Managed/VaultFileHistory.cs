@@ -21,11 +21,8 @@ namespace WelnoVik {
 
     public bool BuildHistory (VaultFile VFile) {
       bool bReturn;
-      System.Exception exc;
       VaultStatus vs = null;
       VaultDocumentService.DocumentService ds = null;
-
-      exc = null;
 
       mVaultFile = VFile;                           // Save this, need it later
 
@@ -38,9 +35,8 @@ namespace WelnoVik {
         try {
           mFiles = ds.GetFilesByMasterId (mVaultFile.mFile.MasterId);
         } catch (System.Exception e) {
-          exc = e;
           vs = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper ().GetVaultStatus ();
-          vs.SendExceptionMessage (exc, false);
+          vs.SendExceptionMessage (e, false);
           return (false);
         }
         bReturn = true;
@@ -117,7 +113,7 @@ namespace WelnoVik {
       if (vm.DownloadFile (vaultFile, true)) {
         vs = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper ().GetVaultStatus ();
         vs.SendStatusMessage (129,
-                              (long)vaultFile.mFile.VerNum,
+                              vaultFile.mFile.VerNum,
                               vaultFile.GetFullFilePath (),
                               vaultFile.mLocalFilename, false);
         mDownloaded = true;

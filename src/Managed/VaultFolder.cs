@@ -7,7 +7,7 @@ using vshadow2;
 namespace WelnoVik
 {
 	/// <summary>
-	/// VaultFolder helps keep track of vault folder for the sake of is the Explorer.
+	/// VaultFolder helps keep track of a vault folder for the sake of the Explorer.
 	/// BuildCache is very important and is the driving function behind this class.
 	/// after you call BuildCache, the class will build out the file and folder
 	/// lists for you with a cache up to that point.
@@ -41,7 +41,6 @@ namespace WelnoVik
 			int i, j;
 			Folder[] folders = null;
 			DocumentService	docService = null;
-			Exception		exError = null;
 			VaultStatus		pStatus = null;
 			IComparer		myFilesComparer = null;
 			IComparer		myFoldersComparer = null;
@@ -104,14 +103,12 @@ namespace WelnoVik
 			}
 			catch (Exception e)
 			{
-				exError = e;
-
 				mFiles = null;
 				mFolders = null;
 				mParentFolder = null;
 
 				pStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
-				pStatus.SendExceptionMessage(exError, false);
+				pStatus.SendExceptionMessage(e, false);
 				return false;
 			}
 			
@@ -134,7 +131,6 @@ namespace WelnoVik
 		public bool BuildCache(long iID)
 		{
 			Folder			folder = null;
-			Exception		exError = null;
 			VaultStatus		pStatus = null;
 			DocumentService	docService = null;
 
@@ -149,9 +145,8 @@ namespace WelnoVik
 			}
 			catch (Exception e)
 			{
-				exError = e;
 				pStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
-				pStatus.SendExceptionMessage(exError, false);
+				pStatus.SendExceptionMessage(e, false);
 				return false;
 			}
 		}
@@ -254,7 +249,6 @@ namespace WelnoVik
 		public static Folder GetVaultRoot()
 		{
 			Folder 			folder = null;
-			Exception		exError = null;
 			VaultStatus		pStatus = null;
 			DocumentService	docService = null;
 
@@ -266,9 +260,8 @@ namespace WelnoVik
 			}
 			catch (Exception e)
 			{
-				exError = e;
 				pStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
-				pStatus.SendExceptionMessage(exError, false);
+				pStatus.SendExceptionMessage(e, false);
 				return null;
 			}
 		}
@@ -282,7 +275,6 @@ namespace WelnoVik
 		static public Folder GetFolderByPath(string strPath)
 		{
 			Folder			folder = null;
-			Exception		exError = null;
 			VaultStatus		pStatus = null;
 			DocumentService	docService = null;
 
@@ -298,9 +290,8 @@ namespace WelnoVik
 			}
 			catch (Exception e)
 			{
-				exError = e;
 				pStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
-				pStatus.SendExceptionMessage(exError, false);
+				pStatus.SendExceptionMessage(e, false);
 				return null;
 			}
 		}

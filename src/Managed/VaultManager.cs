@@ -4,7 +4,7 @@ using Vault8WebServices.VaultKnowledgeVaultService;
 using System;
 using System.Collections;
 using System.IO;
-        using File = Vault8WebServices.VaultDocumentService.File;
+using File = Vault8WebServices.VaultDocumentService.File;
 
 namespace WelnoVik
 {
@@ -380,11 +380,7 @@ namespace WelnoVik
 
         public VaultFile GetVaultFile2(string strFilename)
         {
-            VaultFile tempFile = (VaultFile)mVaultFiles[strFilename];
-            if (tempFile != null)
-                return tempFile;
-
-            return null;
+            return (VaultFile)mVaultFiles[strFilename];
         }
 
         public VaultFile[] GetNewVaultFiles(string[] strFilenames)
@@ -393,7 +389,7 @@ namespace WelnoVik
 
             VaultStatus vStatus;
             VaultWorkspace vWorkspace;
-            DocumentService documentService = documentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService documentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             vStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
             vWorkspace = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultWorkspace();
 
@@ -672,7 +668,7 @@ namespace WelnoVik
         {
             VaultStatus VStatus;
             VaultWorkspace vWorkspace;
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             vWorkspace = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultWorkspace();
             Vault8WebServices.VaultDocumentService.FilePathArray[] filePathsArray;
             bool bRecurse;
@@ -708,7 +704,7 @@ namespace WelnoVik
                 return null;
 
             for (int i = 0; i < filePathsArray[0].FilePaths.Length; i++)
-                resultArray[i] = (vWorkspace.ConvertToLocalPath(filePathsArray[0].FilePaths[i].Path));
+                resultArray[i] = vWorkspace.ConvertToLocalPath(filePathsArray[0].FilePaths[i].Path);
 
             return resultArray;
         }
@@ -820,13 +816,12 @@ namespace WelnoVik
                                        out bool bTryAgain)
         {
             VaultStatus VStatus;
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
             bTryAgain = false;
 
             bool retVal = true;
             byte[] contentArray = null;
-            OutOfMemoryException exOOM;
 
             try
             {
@@ -843,10 +838,9 @@ namespace WelnoVik
             }
             catch (OutOfMemoryException oomEx)
             {
-                exOOM = oomEx;
                 if (!mSupportIncremental)
                 {
-                    VStatus.SendExceptionMessage(exOOM, false);
+                    VStatus.SendExceptionMessage(oomEx, false);
                     VStatus.SendStatusMessage(127, VFile.GetFullFilePath(), VFile.mLocalFilename, false);
                 }
                 bTryAgain = true;
@@ -870,12 +864,11 @@ namespace WelnoVik
                                          out bool bTryAgain)
         {
             VaultStatus VStatus;
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
             bTryAgain = false;
 
             bool retVal = true;
-            OutOfMemoryException exOOM;
             FileStream ostream = null;
 
             try
@@ -900,17 +893,16 @@ namespace WelnoVik
                     //write the file part in the local file
                     ostream.Write(contentArray, 0, contentArray.Length);
 
-                    iLowerBound += (long)iStreamSize;
-                    iUpperBound += (long)iStreamSize;
+                    iLowerBound += iStreamSize;
+                    iUpperBound += iStreamSize;
                 }
 
             }
             catch (OutOfMemoryException oomEx)
             {
-                exOOM = oomEx;
                 if (!mSupportIncremental)
                 {
-                    VStatus.SendExceptionMessage(exOOM, false);
+                    VStatus.SendExceptionMessage(oomEx, false);
                     VStatus.SendStatusMessage(127, VFile.GetFullFilePath(), VFile.mLocalFilename, false);
                 }
                 bTryAgain = true;
@@ -937,7 +929,7 @@ namespace WelnoVik
                                        int iStreamSize,
                                        out bool bTryAgain)
         {
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             bTryAgain = false;
             bool	  retVal = true;
             byte[]	  uploadByteArray = null;
@@ -969,7 +961,7 @@ namespace WelnoVik
                         else
                         {
                             // smaller than the default stream size so we have to make a new buffer of the exact size left in the file
-                            uploadByteArray = new byte[((int)(iUploadLength - iFilePos))];
+                            uploadByteArray = new byte[(int)(iUploadLength - iFilePos)];
                         }
 
                         int iByteRead = 0;
@@ -980,7 +972,7 @@ namespace WelnoVik
                         }
                         guid = DocumentService.UploadFilePart(guid, uploadByteArray);
 
-                        iFilePos += (int)uploadByteArray.Length;
+                        iFilePos += uploadByteArray.Length;
                     }
                 }
             }
@@ -1021,7 +1013,7 @@ namespace WelnoVik
                                   out bool bTryAgain)
         {
             VaultStatus VStatus;
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
             bTryAgain = false;
 
@@ -1103,7 +1095,7 @@ namespace WelnoVik
                                     out bool bTryAgain)
         {
             VaultStatus VStatus;
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
             bTryAgain = false;
 
@@ -1169,7 +1161,7 @@ namespace WelnoVik
                                   out bool bTryAgain)
         {
             VaultStatus VStatus;
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
             VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
             bTryAgain = false;
 
@@ -1324,7 +1316,7 @@ namespace WelnoVik
             String[] VaultPathname;
             String strTemp;
             VaultStatus VStatus = null;
-            DocumentService DocumentService = DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
+            DocumentService DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
 
             VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
             VaultWorkspace vWorkspace = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultWorkspace();
@@ -1565,7 +1557,7 @@ namespace WelnoVik
                 localFileInfo = new System.IO.FileInfo(strFilename);
                 int iChecksum;
 
-                if ((localFileInfo.LastWriteTime).ToFileTime() == VFile.mChecksumModifiedDate)
+                if (localFileInfo.LastWriteTime.ToFileTime() == VFile.mChecksumModifiedDate)
                     iChecksum = VFile.mChecksum;
                 else
                 {
@@ -1582,7 +1574,7 @@ namespace WelnoVik
                         iChecksum = 0;
                 }
 
-                if ((bVaultFileCheckedOut == false && LatestFile.Cksum == iChecksum) == true)
+                if (bVaultFileCheckedOut == false && LatestFile.Cksum == iChecksum)
                     return true;
 
                 DocumentService = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetDocumentService();
@@ -1641,8 +1633,8 @@ namespace WelnoVik
         {
             if (LatestFile.CheckedOut == true)
             {
-                bool bUserMatch = String.Compare(LatestFile.CreateUserName, mUser, true) == 0 ? true : false;
-                bool bMachMatch = String.Compare(LatestFile.CkOutMach, Environment.MachineName, true) == 0 ? true : false;
+                bool bUserMatch = String.Compare(LatestFile.CreateUserName, mUser, true) == 0;
+                bool bMachMatch = String.Compare(LatestFile.CkOutMach, Environment.MachineName, true) == 0;
 
                 if (bUserMatch == true && bMachMatch == true)
                     VFile.mStatus |= VaultFile.kVFStatusCheckedOut;
@@ -1725,8 +1717,6 @@ namespace WelnoVik
         )
         {
             string[] strArray = null;
-
-            strArray = null;
 
             if (iFileIDArray != null && iFileIDArray.Length > 0)
             {
