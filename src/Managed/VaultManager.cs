@@ -385,7 +385,7 @@ namespace WelnoVik
 
         public VaultFile[] GetNewVaultFiles(string[] strFilenames)
         {
-            VaultFile[] strLocalFilenames;
+            VaultFile[] newVaultFiles;
 
             VaultStatus vStatus;
             VaultWorkspace vWorkspace;
@@ -403,7 +403,7 @@ namespace WelnoVik
             string[] VaultPathnames;
             string strTempPath="";
 
-            strLocalFilenames = new VaultFile[convertSize];
+            newVaultFiles = new VaultFile[convertSize];
             for (int i = 0; i < convertSize; i++)
             {
                 strTempPath = vWorkspace.ConvertToVaultPath(strFilenames[i], false);
@@ -412,7 +412,7 @@ namespace WelnoVik
                 {
                     VaultFile tempFile = new VaultFile();
                     tempFile.mLocalFilename = strFilenames[i];
-                    strLocalFilenames[count] = tempFile;
+                    newVaultFiles[count] = tempFile;
                     filePathArray.Add(strTempPath);
                     count++;
                 }
@@ -446,11 +446,11 @@ namespace WelnoVik
             catch (Exception ex)
             {
                 vStatus.SendExceptionMessage(ex, false);
-                return strLocalFilenames;
+                return newVaultFiles;
             }
 
             if (fileArray == null || fileArray.Length != count)
-                return strLocalFilenames;
+                return newVaultFiles;
 
             // build new file list to return to the plugin
             // get the folder id list for new files (this will let us know if the file exists on the server if so, we are missing the folder id)
@@ -484,7 +484,7 @@ namespace WelnoVik
                 }
 
                 if (fileArray[i].MasterId != -1)
-                    ResolveFileVersionAndStatus(strLocalFilenames[i], fileArray[i], strLocalFilenames[i].mLocalFilename);
+                    ResolveFileVersionAndStatus(newVaultFiles[i], fileArray[i], newVaultFiles[i].mLocalFilename);
             }
 
             // Get the folder and file ids
@@ -509,28 +509,28 @@ namespace WelnoVik
             catch (Exception ex)
             {
                 vStatus.SendExceptionMessage(ex, false);
-                return strLocalFilenames;
+                return newVaultFiles;
             }
 
             if (folderArray == null || folderArray.Length == 0)
-                return strLocalFilenames;
+                return newVaultFiles;
 
             for (int i = 0; i < count; i++)
             {
                 int folderOffset = folderOffsets[i];
 
                 if (folderArray[folderOffset].Id != -1)
-                    strLocalFilenames[i].mFolder = folderArray[folderOffset];
+                    newVaultFiles[i].mFolder = folderArray[folderOffset];
             }
 
             for (int i = 0; i < count; i++)
             {
-                if (strLocalFilenames[i].mFile != null && strLocalFilenames[i].mFolder != null)
-                    AddVaultFile(strLocalFilenames[i].mLocalFilename, strLocalFilenames[i]);
+                if (newVaultFiles[i].mFile != null && newVaultFiles[i].mFolder != null)
+                    AddVaultFile(newVaultFiles[i].mLocalFilename, newVaultFiles[i]);
             }			
 
 
-            return strLocalFilenames;
+            return newVaultFiles;
         }
 
         public VaultFile GetLatestVersion(VaultFile VFile)
@@ -570,7 +570,7 @@ namespace WelnoVik
         public VaultFile GetSpecificVersion(VaultFile VFile, int ver)
         {
             VaultStatus VStatus;
-            Vault8WebServices.VaultDocumentService.File latestFileTemp = null;
+            Vault8WebServices.VaultDocumentService.File versionFileTemp = null;
             VStatus = GALVEFENProviderWrapper.GetGALVEFENProviderWrapper().GetVaultStatus();
 
             VaultFile VFileTemp = new VaultFile();
@@ -584,7 +584,7 @@ namespace WelnoVik
             // must get file again to get file id
             try
             {
-                latestFileTemp = DocumentService.GetFileByVersion(VFile.mFile.MasterId, ver);
+                versionFileTemp = DocumentService.GetFileByVersion(VFile.mFile.MasterId, ver);
             }
             catch (Exception ex)
             {
@@ -592,10 +592,10 @@ namespace WelnoVik
                 return null;
             }
 
-            if (latestFileTemp == null)
+            if (versionFileTemp == null)
                 return null;
 
-            VFileTemp.mFile = latestFileTemp;
+            VFileTemp.mFile = versionFileTemp;
 
             return VFileTemp;
         }
